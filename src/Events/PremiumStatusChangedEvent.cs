@@ -1,0 +1,10 @@
+using Prism.Events;
+using ObriDex.Helper;
+
+namespace ObriDex.Events
+{
+	public class PremiumStatusChangedEvent : PubSubEvent<bool>
+	{
+	}
+
+}
