@@ -13,7 +13,7 @@ namespace ObriDex
         {
             // Provisioning mode ends in an exit code without constructing the WPF App.
             var provisionMode = ProvisionContract.ParseMode(args);
-            if (provisionMode != ProvisionMode.None)
+            if (provisionMode != ProvisionMode.Gui)
             {
                 return ProvisionRunner.Run(provisionMode);
             }

@@ -25,8 +25,8 @@ namespace ObriDex.Helper
         // TelviRel primary and secondary server IPs.
         private static readonly (string Label, string Ip)[] Servers =
         {
-            ("CB Primary", "185.228.168.9"),
-            ("CB Secondary", "185.228.168.199")
+            ("CB Primary", Config.Global.PrimaryResolverIp),
+            ("CB Secondary", Config.Global.SecondaryResolverIp)
         };
 
         public enum DotStatus { OK, Blocked, Timeout, TlsError, QueryError }

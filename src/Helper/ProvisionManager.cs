@@ -139,7 +139,7 @@ namespace ObriDex.Helper
                 var deviceId = GetDeviceId();
                 // Each query value is percent-escaped, so spaces or '&' cannot break the query; a
                 // device name "LAB PC" is sent as "LAB%20PC".
-                var url = "https://my.telvirel.org/apis/devices/get-stamp"
+                var url = Global.StampServiceBaseUrl + "/apis/devices/get-stamp"
                     + "?apikey=" + Uri.EscapeDataString(code)
                     + "&device-name=" + Uri.EscapeDataString(deviceName)
                     + "&device-type=Windows"

@@ -325,7 +325,7 @@ namespace ObriDex.Services
                 return new ActivationResult
                 {
                     Success = status.IsProtected,
-                    Outcome = status.IsProtected ? ActivationOutcome.Success : ActivationOutcome.ProtectionUnverified,
+                    Outcome = status.IsProtected ? ActivationOutcome.Activated : ActivationOutcome.VerificationFailed,
                     Status = status,
                     BrowserHardeningApplied = hardened,
                     Detail = hardened ? status.Detail : $"{status.Detail} (browser DoH hardening did not fully apply)"
@@ -384,7 +384,7 @@ namespace ObriDex.Services
                 return new ActivationResult
                 {
                     Success = cleared,
-                    Outcome = cleared ? ActivationOutcome.Deactivated : ActivationOutcome.SaveFailed,
+                    Outcome = cleared ? ActivationOutcome.Deactivated : ActivationOutcome.ConfigError,
                     Detail = cleared ? "Filtering disabled." : "Filtering disabled, but the change could not be saved."
                 };
             }

@@ -535,6 +535,10 @@ namespace ObriDex.ViewModels
             var res = resetDlg.ShowDialog();
             if (res.GetValueOrDefault())
             {
+                if (File.Exists(confSetting.FileName))
+                {
+                    prof_setting = confSetting.Deserialize();
+                }
                 confSetting.ClearPin(prof_setting);
                 confSetting.Serialize(prof_setting);
 

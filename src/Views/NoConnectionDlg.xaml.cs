@@ -2,8 +2,6 @@ using System.Windows;
 
 namespace ObriDex.Views
 {
-    public enum NoConnectionChoice { AutoResume, KeepDisabled }
-
     public partial class NoConnectionDlg : Window
     {
         private readonly System.Windows.Threading.DispatcherTimer? _autoCloseTimer;
