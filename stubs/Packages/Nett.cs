@@ -125,7 +125,7 @@ namespace Nett
                         JsonValueKind.String => v.GetValue<string>(),
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
-                        _ => v.TryGetValue(out long l) ? l : v.GetValue<double>(),
+                        _ => long.TryParse(v.ToJsonString(), out long l) ? (object)l : double.Parse(v.ToJsonString(), System.Globalization.CultureInfo.InvariantCulture),
                     };
             }
         }
