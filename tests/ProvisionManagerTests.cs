@@ -42,7 +42,7 @@ namespace ObriDex.Tests
         }
 
         [Fact]
-        public async Task Stamp_step_fails_before_writing_for_an_unknown_account_and_without_the_proxy_config()
+        public async Task Stamp_step_fails_for_an_unknown_account_and_without_the_proxy_config()
         {
             Assert.Equal(ProvisionExitCode.StampFetch, await ProvisionManager.ApplyStampAsync("NO-SUCH-ACCOUNT"));
             Assert.False(File.Exists(_settings.FileName));
