@@ -42,6 +42,7 @@ namespace MaterialDesignThemes.Wpf
         public Snackbar()
         {
             Visibility = Visibility.Collapsed;
+            Template = (ControlTemplate)XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='ContentControl'><Border Background='#FF323232' Padding='16,8' TextElement.Foreground='White'><ContentPresenter /></Border></ControlTemplate>");
             _timer.Tick += (s, e) => ShowNext();
         }
 

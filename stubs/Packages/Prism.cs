@@ -161,11 +161,12 @@ namespace Prism.Regions
         void RequestNavigate(string regionName, string source);
     }
 
-    /// <summary>Regions are the ContentControls that set RegionName; navigating puts a new view into one.</summary>
+    /// <summary>Regions are the ContentControls that set RegionName; navigating shows the view kept for that region and name, made on first use.</summary>
     public class RegionManager : IRegionManager
     {
         private static readonly Dictionary<string, ContentControl> Regions = new Dictionary<string, ContentControl>();
         private readonly Container _container;
+        private readonly Dictionary<(string Region, string Source), FrameworkElement> _views = new Dictionary<(string, string), FrameworkElement>();
 
         public static readonly DependencyProperty RegionNameProperty = DependencyProperty.RegisterAttached(
             "RegionName", typeof(string), typeof(RegionManager),
@@ -187,8 +188,11 @@ namespace Prism.Regions
             if (!_container.Views.TryGetValue(source, out var target))
                 throw new InvalidOperationException($"No view registered for navigation as {source}.");
 
-            var view = (FrameworkElement)_container.Resolve(target.View);
-            if (target.ViewModel != null) view.DataContext = _container.Resolve(target.ViewModel);
+            if (!_views.TryGetValue((regionName, source), out FrameworkElement view))
+            {
+                view = _views[(regionName, source)] = (FrameworkElement)_container.Resolve(target.View);
+                if (target.ViewModel != null) view.DataContext = _container.Resolve(target.ViewModel);
+            }
             region.Content = view;
         }
     }
