@@ -10,7 +10,7 @@ namespace ObriDex.Helper
     public class ApiUtils
     {
         private HttpMethod _method = HttpMethod.Get;
-        private readonly HttpClient _client = new HttpClient();
+        private static readonly HttpClient _client = new HttpClient();
         private const string BaseUrl = "";
         private HttpResponseMessage _response = new HttpResponseMessage();
 

@@ -151,7 +151,7 @@ namespace ObriDex.Helper
                         new SslClientAuthenticationOptions { TargetHost = ip },
                         cts.Token);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     Logger.Warning("DoT {Label} ({Ip}) TLS error: {Msg}", label, ip, ex.Message);
                     return Result(label, ip, DotStatus.TlsError, sw);
