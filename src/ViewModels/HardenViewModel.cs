@@ -285,7 +285,7 @@ namespace ObriDex.ViewModels
             try
             {
                 // 64-bit registry view on 64-bit systems - same pattern as setUninstallRegKey.
-                RegistryKey? userKey = is64BitOs
+                using RegistryKey? userKey = is64BitOs
                     ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64).CreateSubKey(ExplorerKey, true)
                     : Registry.CurrentUser.CreateSubKey(ExplorerKey, true);
 
@@ -294,7 +294,7 @@ namespace ObriDex.ViewModels
                     if (bSet)
                     {
                         // CLEAR: remove DisallowCpl props, RestrictCpl, and the modern Settings + Network Connections policies.
-                        RegistryKey pKey = userKey.CreateSubKey(DisallowCpl, true);
+                        using RegistryKey pKey = userKey.CreateSubKey(DisallowCpl, true);
                         if (pKey.GetValue(NetworkShellPropName) != null)
                             pKey.DeleteValue(NetworkShellPropName);
                         if (pKey.GetValue(InternetOptionsPropName) != null)
@@ -310,7 +310,8 @@ namespace ObriDex.ViewModels
                             success = false;
                             _logger.Log("BlockNetwork: ReverseBlockNetwork (SettingsPageVisibility) FAILED", Category.Warn, Priority.High);
                         }
-                        SetNetworkConnectionsPolicy(false);
+                        if (!SetNetworkConnectionsPolicy(false))
+                            success = false;
                         
                         _appConfiguration.BlockInternetOpt = false;
                         _appConfigurationService.Configuration = _appConfiguration;
@@ -322,7 +323,7 @@ namespace ObriDex.ViewModels
                         userKey.SetValue(DisallowCpl, 1, RegistryValueKind.DWord);
 
                         //HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Policies\Explorer\DisallowCpl
-                        RegistryKey blockedApplets = userKey.CreateSubKey(DisallowCpl, true);
+                        using RegistryKey blockedApplets = userKey.CreateSubKey(DisallowCpl, true);
                         blockedApplets.SetValue(NetworkShellPropName, BlockedShells);
                         blockedApplets.SetValue(InternetOptionsPropName, BlockedInternetOptions);
                         _logger.Log("BlockNetwork: DisallowCpl applied (legacy applets, HKCU)", Category.Info, Priority.Medium);
@@ -344,7 +345,8 @@ namespace ObriDex.ViewModels
                         }
 
                         // Per-user Network Connections props lockdown.
-                        SetNetworkConnectionsPolicy(true);
+                        if (!SetNetworkConnectionsPolicy(true))
+                            success = false;
                         
                         _appConfiguration.BlockInternetOpt = true;
                         _appConfigurationService.Configuration = _appConfiguration;
@@ -371,7 +373,7 @@ namespace ObriDex.ViewModels
         /// Sets or clears HKCU Software\Policies\Microsoft\Windows\Network Connections
         /// (NC_LanProperties / NC_EnableAdminProhibits). DNSCompatibility is left alone.
         /// </summary>
-        private void SetNetworkConnectionsPolicy(bool block)
+        private bool SetNetworkConnectionsPolicy(bool block)
         {
             try
             {
@@ -397,10 +399,12 @@ namespace ObriDex.ViewModels
                         }
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 _logger.Log("Network Connections policy: " + ex.Message, Category.Exception, Priority.High);
+                return false;
             }
         }
         #endregion
