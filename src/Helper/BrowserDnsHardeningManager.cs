@@ -51,25 +51,28 @@ namespace ObriDex.Helper
             return ok;
         }
 
-        public static void RemoveAll()
+        /// <summary>Removes every policy; true when all of them were removed.</summary>
+        public static bool RemoveAll()
         {
+            bool ok = true;
             foreach (var browser in Chromium)
             {
-                Guard(browser.Browser, browser.RemoveCode, hklm =>
+                ok &= Guard(browser.Browser, browser.RemoveCode, hklm =>
                 {
                     using RegistryKey key = hklm.OpenSubKey(browser.KeyPath, writable: true);
                     key?.DeleteValue("DnsOverHttpsMode", throwOnMissingValue: false);
                     return true;
                 });
             }
-            Guard("Firefox", ErrorCodes.HardenFirefoxRemoveFailed, hklm =>
+            ok &= Guard("Firefox", ErrorCodes.HardenFirefoxRemoveFailed, hklm =>
             {
                 using RegistryKey key = hklm.OpenSubKey(FirefoxKeyPath, writable: true);
                 key?.DeleteValue("Enabled", throwOnMissingValue: false);
                 key?.DeleteValue("Locked", throwOnMissingValue: false);
                 return true;
             });
-            Logger.Information("Browser DoH hardening removed");
+            Logger.Information("Browser DoH hardening removed: {Ok}", ok);
+            return ok;
         }
 
         /// <summary>True when every policy is in place.</summary>

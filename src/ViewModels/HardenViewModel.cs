@@ -425,7 +425,11 @@ namespace ObriDex.ViewModels
                 try
                 {
                     _logger.Log("harden: removing browser hardening", Category.Info, Priority.Medium);
-                    BrowserDnsHardeningManager.RemoveAll();
+                    if (!BrowserDnsHardeningManager.RemoveAll())
+                    {
+                        MessageQueue.Enqueue("Failed to remove hardening. Please run as administrator and try again.");
+                        return;
+                    }
                     IsBrowserHardened = false;
                     MessageQueue.Enqueue("Browser DNS hardening removed.");
                     _logger.Log("browser hardening removed", Category.Info, Priority.Medium);
@@ -446,7 +450,11 @@ namespace ObriDex.ViewModels
                 try
                 {
                     _logger.Log("harden: applying browser hardening", Category.Info, Priority.Medium);
-                    BrowserDnsHardeningManager.ApplyAll();
+                    if (!BrowserDnsHardeningManager.ApplyAll())
+                    {
+                        MessageQueue.Enqueue("Browser hardening failed. Please run as administrator and try again.");
+                        return;
+                    }
                     IsBrowserHardened = true;
                     MessageQueue.Enqueue("Browser DNS hardening applied successfully.");
                     _logger.Log("browser hardening applied", Category.Info, Priority.Medium);
