@@ -30,8 +30,8 @@ namespace ObriDex.ViewModels
         private bool _isBrowserHardened;
         private bool _isPremium;
 
-        ConfigureSettingManager confSetting = new ConfigureSettingManager();
-        ConfigureSetting prof_setting = new ConfigureSetting();
+        ConfigureSettingManager _settingManager = new ConfigureSettingManager();
+        ConfigureSetting _setting = new ConfigureSetting();
 
         // Corporate network detection
         private bool _corpNetEnabled;
@@ -94,7 +94,7 @@ namespace ObriDex.ViewModels
 
         private bool ShowLocalPasswordDlg()
         {
-            var window = System.Windows.Application.Current.MainWindow;
+            var window = Application.Current.MainWindow;
             var pwDlg = new ObriDex.Views.LocalPasswordDlg { Owner = window };
             return pwDlg.ShowDialog().GetValueOrDefault();
         }
@@ -104,12 +104,12 @@ namespace ObriDex.ViewModels
         {
             if (IsUninstallEnabled)
             {
-                if (File.Exists(confSetting.FileName))
+                if (File.Exists(_settingManager.FileName))
                 {
-                    prof_setting = confSetting.Deserialize();
+                    _setting = _settingManager.Deserialize();
                 }
                 bool res = true;
-                if (confSetting.HasPin(prof_setting))
+                if (_settingManager.HasPin(_setting))
                 {
                     res = ShowLocalPasswordDlg();
                 }
@@ -135,11 +135,11 @@ namespace ObriDex.ViewModels
             }
         }
 
-        private void setUninstallRegKey(bool bSet)
+        private void setUninstallRegKey(bool revert)
         {
             try
             {
-                if (bSet)
+                if (revert)
                 {
                     if (!ProvisionManager.ReverseUninstallProtection())
                     {
@@ -161,7 +161,7 @@ namespace ObriDex.ViewModels
                     using (RegistryKey? pKey = userKey.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer", true))
                     {
                         using RegistryKey key = pKey.CreateSubKey("DisallowCpl", true);
-                        if (bSet)
+                        if (revert)
                         {
                             if (key.GetValue("Block Uninstall Programs") != null)
                                 key.DeleteValue("Block Uninstall Programs", false);
@@ -196,12 +196,12 @@ namespace ObriDex.ViewModels
         {
             if (IsBlockInternetOpt)
             {
-                if (File.Exists(confSetting.FileName))
+                if (File.Exists(_settingManager.FileName))
                 {
-                    prof_setting = confSetting.Deserialize();
+                    _setting = _settingManager.Deserialize();
                 }
                 bool res = true;
-                if (confSetting.HasPin(prof_setting))
+                if (_settingManager.HasPin(_setting))
                 {
                     res = ShowLocalPasswordDlg();
                 }
@@ -266,7 +266,7 @@ namespace ObriDex.ViewModels
             }
         }
         
-        private bool setBlockInternetOptRegKey(bool bSet)
+        private bool setBlockInternetOptRegKey(bool revert)
         {
             // Locks both the legacy Control Panel (DisallowCpl + RestrictCpl) and the modern Settings network
             // pages (via ProvisionManager), plus the per-user Network Connections policy.
@@ -280,7 +280,7 @@ namespace ObriDex.ViewModels
             bool is64BitOs = Environment.Is64BitOperatingSystem;
             bool success = true;
 
-            _logger.Log("BlockNetwork: " + (bSet ? "reverting" : "applying") + " network/Control-Panel lockdown", Category.Info, Priority.High);
+            _logger.Log("BlockNetwork: " + (revert ? "reverting" : "applying") + " network/Control-Panel lockdown", Category.Info, Priority.High);
 
             try
             {
@@ -291,7 +291,7 @@ namespace ObriDex.ViewModels
 
                 if (userKey != null)
                 {
-                    if (bSet)
+                    if (revert)
                     {
                         // CLEAR: remove DisallowCpl props, RestrictCpl, and the modern Settings + Network Connections policies.
                         using RegistryKey pKey = userKey.CreateSubKey(DisallowCpl, true);
@@ -365,7 +365,7 @@ namespace ObriDex.ViewModels
                 _logger.Log("BlockNetwork: config change threw: " + ex.Message, Category.Exception, Priority.High);
                 return false;
             }
-            _logger.Log($"BlockNetwork: config change {(bSet ? "reverse" : "apply")} complete (success={success})", Category.Info, Priority.High);
+            _logger.Log($"BlockNetwork: config change {(revert ? "reverse" : "apply")} complete (success={success})", Category.Info, Priority.High);
             return success;
         }
 
@@ -415,9 +415,9 @@ namespace ObriDex.ViewModels
             if (IsBrowserHardened)
             {
                 // Require admin password
-                if (File.Exists(confSetting.FileName))
-                    prof_setting = confSetting.Deserialize();
-                if (confSetting.HasPin(prof_setting) && !ShowLocalPasswordDlg())
+                if (File.Exists(_settingManager.FileName))
+                    _setting = _settingManager.Deserialize();
+                if (_settingManager.HasPin(_setting) && !ShowLocalPasswordDlg())
                 {
                     MessageQueue.Enqueue("Password verification failed.");
                     return;
@@ -476,11 +476,11 @@ namespace ObriDex.ViewModels
             }
 
             // Admin password check if a password is set
-            if (File.Exists(confSetting.FileName))
+            if (File.Exists(_settingManager.FileName))
             {
-                prof_setting = confSetting.Deserialize();
+                _setting = _settingManager.Deserialize();
             }
-            if (confSetting.HasPin(prof_setting) && !ShowLocalPasswordDlg())
+            if (_settingManager.HasPin(_setting) && !ShowLocalPasswordDlg())
             {
                 MessageQueue.Enqueue("failed to confirm your password");
                 return;
@@ -521,12 +521,12 @@ namespace ObriDex.ViewModels
         #region SetPassword/ResetPassword
         private void SetPassword()
         {
-            if (File.Exists(confSetting.FileName))
+            if (File.Exists(_settingManager.FileName))
             {
-                prof_setting = confSetting.Deserialize();
+                _setting = _settingManager.Deserialize();
             }
             bool res = true;
-            if (confSetting.HasPin(prof_setting))
+            if (_settingManager.HasPin(_setting))
             {
                 res = ShowLocalPasswordDlg();
             }
@@ -542,21 +542,21 @@ namespace ObriDex.ViewModels
 
         private void ResetPassword()
         {
-            var window = System.Windows.Application.Current.MainWindow;
+            var window = Application.Current.MainWindow;
             var resetDlg = new ObriDex.Views.ResetPasswordDlg { Owner = window };
             var res = resetDlg.ShowDialog();
             if (res.GetValueOrDefault())
             {
-                if (File.Exists(confSetting.FileName))
+                if (File.Exists(_settingManager.FileName))
                 {
-                    prof_setting = confSetting.Deserialize();
+                    _setting = _settingManager.Deserialize();
                 }
-                confSetting.ClearPin(prof_setting);
-                confSetting.Serialize(prof_setting);
+                _settingManager.ClearPin(_setting);
+                _settingManager.Serialize(_setting);
 
-                var confidlg = new ObriDex.Views.ConfirmationDlg { Owner = window };
-                var res2 = confidlg.ShowDialog();
-                if (res2.GetValueOrDefault())
+                var confirmationDlg = new ObriDex.Views.ConfirmationDlg { Owner = window };
+                var confirmed = confirmationDlg.ShowDialog();
+                if (confirmed.GetValueOrDefault())
                 {
                     ShowPassSettingDlg();
                 }
@@ -565,7 +565,7 @@ namespace ObriDex.ViewModels
 
         private void ShowPassSettingDlg()
         {
-            var window = System.Windows.Application.Current.MainWindow;
+            var window = Application.Current.MainWindow;
             var pwDlg = new ObriDex.Views.PasswordSettingDlg { Owner = window };
             pwDlg.ShowDialog();
         }

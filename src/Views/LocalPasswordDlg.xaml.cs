@@ -14,14 +14,14 @@ namespace ObriDex.Views
     {
         private static readonly ILogger Logger = Log.ForContext<LocalPasswordDlg>();
         DispatcherTimer? dispatcherTimer;
-        private ConfigureSettingManager confSetting = new ConfigureSettingManager();
-        private Models.ConfigureSetting prof_setting = new Models.ConfigureSetting();
+        private ConfigureSettingManager _settingManager = new ConfigureSettingManager();
+        private Models.ConfigureSetting _setting = new Models.ConfigureSetting();
 
         public LocalPasswordDlg()
         {
             InitializeComponent();
-            if (System.IO.File.Exists(confSetting.FileName))
-                prof_setting = confSetting.Deserialize();
+            if (System.IO.File.Exists(_settingManager.FileName))
+                _setting = _settingManager.Deserialize();
             dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
             dispatcherTimer.Interval = new TimeSpan(0, 0, 2);
@@ -38,7 +38,7 @@ namespace ObriDex.Views
         {
             var password = passwordTextBox.Password.Trim();
 
-            if (confSetting.IsPinLockedOut(prof_setting, out int lockedSecs))
+            if (_settingManager.IsPinLockedOut(_setting, out int lockedSecs))
             {
                 msgLabel.Content = $"Too many attempts. Try again in {lockedSecs}s.";
                 msgLabel.Visibility = Visibility.Visible;
@@ -55,8 +55,8 @@ namespace ObriDex.Views
                 return;
             }
 
-            var result = confSetting.CheckPinWithLockout(prof_setting, password, out int waitSeconds);
-            confSetting.Serialize(prof_setting);
+            var result = _settingManager.CheckPinWithLockout(_setting, password, out int waitSeconds);
+            _settingManager.Serialize(_setting);
 
             if (result == ConfigureSettingManager.PinCheck.Correct)
             {

@@ -50,10 +50,10 @@ namespace ObriDex.Views
 
         public static bool HasPin()
         {
-            var conf = new Helper.ConfigureSettingManager();
-            if (!System.IO.File.Exists(conf.FileName)) return false;
-            var profile = conf.Deserialize();
-            return conf.HasPin(profile);
+            var settingManager = new Helper.ConfigureSettingManager();
+            if (!System.IO.File.Exists(settingManager.FileName)) return false;
+            var setting = settingManager.Deserialize();
+            return settingManager.HasPin(setting);
         }
     }
 }

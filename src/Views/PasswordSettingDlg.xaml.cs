@@ -9,7 +9,7 @@ namespace ObriDex.Views
     public partial class PasswordSettingDlg : Window
     {
         private static readonly ILogger Logger = Log.ForContext<PasswordSettingDlg>();
-        private readonly ConfigureSettingManager confSetting = new ConfigureSettingManager();
+        private readonly ConfigureSettingManager _settingManager = new ConfigureSettingManager();
 
         public PasswordSettingDlg()
         {
@@ -35,9 +35,9 @@ namespace ObriDex.Views
                 return;
             }
 
-            var setting = File.Exists(confSetting.FileName) ? confSetting.Deserialize() : new Models.ConfigureSetting();
-            confSetting.SetPin(setting, password);
-            confSetting.Serialize(setting);
+            var setting = File.Exists(_settingManager.FileName) ? _settingManager.Deserialize() : new Models.ConfigureSetting();
+            _settingManager.SetPin(setting, password);
+            _settingManager.Serialize(setting);
             Logger.Information("Local password set");
             this.DialogResult = true;
         }

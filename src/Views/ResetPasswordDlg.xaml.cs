@@ -9,7 +9,7 @@ namespace ObriDex.Views
     public partial class ResetPasswordDlg : Window
     {
         private static readonly ILogger Logger = Log.ForContext<ResetPasswordDlg>();
-        private readonly ConfigureSettingManager confSetting = new ConfigureSettingManager();
+        private readonly ConfigureSettingManager _settingManager = new ConfigureSettingManager();
 
         public ResetPasswordDlg()
         {
@@ -23,7 +23,7 @@ namespace ObriDex.Views
 
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
-            string stored = File.Exists(confSetting.FileName) ? confSetting.Deserialize().UserCode : "";
+            string stored = File.Exists(_settingManager.FileName) ? _settingManager.Deserialize().UserCode : "";
             if (string.IsNullOrEmpty(stored))
             {
                 msgLabel.Content = "No account code is stored on this device";
