@@ -47,8 +47,8 @@ namespace ObriDex.Helper
         private const string BackupQuietUninstallString = "QuietUninstallStringBackup";
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
         /// <summary>
-        /// Opened under HKLM by ApplyBlockNetwork and ReverseBlockNetwork; ReverseAll repeats this
-        /// path as a literal under both HKLM and HKCU.
+        /// Opened under HKLM by ApplyBlockNetwork and ReverseBlockNetwork, and by ReverseAll under both
+        /// HKLM and HKCU.
         /// </summary>
         private const string ExplorerPolicyKey = @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer";
         /// <summary>
@@ -101,14 +101,14 @@ namespace ObriDex.Helper
             // Any exception while loading, setting or saving is logged and turned into false.
             try
             {
-                var cmgr = new ConfigureSettingManager();
+                var settingManager = new ConfigureSettingManager();
                 // Loading the existing settings keeps the fields other than the PIN through the
                 // rewrite; without the file, a default object is written instead.
-                var setting = File.Exists(cmgr.FileName) ? cmgr.Deserialize() : new ObriDex.Models.ConfigureSetting();
+                var setting = File.Exists(settingManager.FileName) ? settingManager.Deserialize() : new ConfigureSetting();
                 // The stored form of the PIN is decided by SetPin; this method only passes it
                 // through.
-                cmgr.SetPin(setting, pin);
-                cmgr.Serialize(setting);
+                settingManager.SetPin(setting, pin);
+                settingManager.Serialize(setting);
                 Logger.Information("ProvisionManager: PIN set");
                 return true;
             }
@@ -202,13 +202,13 @@ namespace ObriDex.Helper
             try
             {
                 // Store the account code in configure.json, replacing any previous code.
-                var cmgr = new ConfigureSettingManager();
+                var settingManager = new ConfigureSettingManager();
                 // Same load-or-default pattern as ApplyPin, so the other settings survive.
-                var setting = File.Exists(cmgr.FileName) ? cmgr.Deserialize() : new ObriDex.Models.ConfigureSetting();
+                var setting = File.Exists(settingManager.FileName) ? settingManager.Deserialize() : new ConfigureSetting();
                 // Stores the same trimmed code that was sent to the server, replacing any earlier
                 // one.
                 setting.UserCode = accountCode.Trim();
-                cmgr.Serialize(setting);
+                settingManager.Serialize(setting);
 
                 // v2 file: replace the custom proxy so it uses this stamp.
                 var v2ConfigPath = Path.Combine(Global.AppBaseDirectory, "telvirel.toml");
@@ -229,20 +229,20 @@ namespace ObriDex.Helper
                     config = new AppConfiguration
                     {
                         LogLevel = (int)Serilog.Events.LogEventLevel.Information,
-                        Proxies = new List<ObriDex.Models.Proxy>()
+                        Proxies = new List<Proxy>()
                         {
-                            new ObriDex.Models.Proxy { Name = "telvirel-family", Stamp = "sdns://AQMAAAAAAAAAFDE4NS4yMjguMTY4LjE2ODo4NDQzILysMvrVQ2kXHwgy1gdQJ8MgjO7w6OmflBjcd2Bl1I8pEWNsZWFuYnJvd3Npbmcub3Jn" },
-                            new ObriDex.Models.Proxy { Name = "telvirel-adult",  Stamp = "sdns://AQMAAAAAAAAAEzE4NS4yMjguMTY4LjEwOjg0NDMgvKwy-tVDaRcfCDLWB1AnwyCM7vDo6Z-UGNx3YGXUjykRY2xlYW5icm93c2luZy5vcmc" }
+                            new Proxy { Name = "telvirel-family", Stamp = "sdns://AQMAAAAAAAAAFDE4NS4yMjguMTY4LjE2ODo4NDQzILysMvrVQ2kXHwgy1gdQJ8MgjO7w6OmflBjcd2Bl1I8pEWNsZWFuYnJvd3Npbmcub3Jn" },
+                            new Proxy { Name = "telvirel-adult",  Stamp = "sdns://AQMAAAAAAAAAEzE4NS4yMjguMTY4LjEwOjg0NDMgvKwy-tVDaRcfCDLWB1AnwyCM7vDo6Z-UGNx3YGXUjykRY2xlYW5icm93c2luZy5vcmc" }
                         },
                     };
                 }
                 // A file that has no proxy table can leave Proxies null, so an empty list is put
                 // in place before editing it.
-                config.Proxies ??= new List<ObriDex.Models.Proxy>();
+                config.Proxies ??= new List<Proxy>();
                 // Dropping any earlier custom entry first keeps exactly one; two runs with
                 // different codes end with a single entry holding the second stamp.
                 config.Proxies.RemoveAll(p => p.Name == "telvirel-custom");
-                config.Proxies.Add(new ObriDex.Models.Proxy { Name = "telvirel-custom", Stamp = stamp });
+                config.Proxies.Add(new Proxy { Name = "telvirel-custom", Stamp = stamp });
 
                 // Keys are written in lower case, which the case-insensitive reader above maps
                 // back.
@@ -256,11 +256,11 @@ namespace ObriDex.Helper
                 {
                     // Edits the manager's loaded configuration object in place.
                     var dp = DnscryptProxyConfigurationManager.DnscryptProxyConfiguration;
-                    dp.Static ??= new Dictionary<string, ObriDex.Models.Static>();
+                    dp.Static ??= new Dictionary<string, Static>();
                     // Clearing removes every other static server, so the proxy configuration ends
                     // with the custom stamp alone.
                     dp.Static.Clear();
-                    dp.Static["telvirel-custom"] = new ObriDex.Models.Static { stamp = stamp };
+                    dp.Static["telvirel-custom"] = new Static { stamp = stamp };
                     // Assigned back before SaveConfiguration, which writes the manager's
                     // DnscryptProxyConfiguration.
                     DnscryptProxyConfigurationManager.DnscryptProxyConfiguration = dp;
@@ -315,9 +315,8 @@ namespace ObriDex.Helper
 
                 // Confirm the original uninstall values are preserved before
                 // removing them; fail closed if the backup cannot be written.
-                using var hklm = view64.CreateSubKey(BackupKeyPath, writable: true);
-                // Despite its name, this variable is the backup key under HKLM, not the hive root.
-                if (hklm == null)
+                using var backupKey = view64.CreateSubKey(BackupKeyPath, writable: true);
+                if (backupKey == null)
                 {
                     Logger.Error("ProvisionManager: could not open backup store; protection NOT applied");
                     return false;
@@ -325,8 +324,8 @@ namespace ObriDex.Helper
 
                 // The checks short-circuit, so the quiet value is not backed up when the first
                 // backup fails. Either failure returns before anything is deleted.
-                if (!BackupConfirm(hklm, subKey, "UninstallString", BackupUninstallString) ||
-                    !BackupConfirm(hklm, subKey, "QuietUninstallString", BackupQuietUninstallString))
+                if (!BackupConfirm(backupKey, subKey, "UninstallString", BackupUninstallString) ||
+                    !BackupConfirm(backupKey, subKey, "QuietUninstallString", BackupQuietUninstallString))
                 {
                     Logger.Error("ProvisionManager: uninstall pointer backup not confirmed; protection NOT applied");
                     return false;
@@ -533,7 +532,7 @@ namespace ObriDex.Helper
                 if (!File.Exists(path)) return false;
                 var settings = TomlSettings.Create(s =>
                     s.ConfigurePropertyMapping(m => m.UseTargetPropertySelector(sel => sel.IgnoreCase)));
-                var config = Toml.ReadFile<ObriDex.Models.AppConfiguration>(path, settings);
+                var config = Toml.ReadFile<AppConfiguration>(path, settings);
                 config.SuppressUpdates = true;
                 var ws = TomlSettings.Create(s =>
                     s.ConfigurePropertyMapping(m => m.UseKeyGenerator(gen => gen.LowerCase)));
@@ -607,12 +606,12 @@ namespace ObriDex.Helper
             // 1) PIN, lockout and account code (configure.json fields).
             try
             {
-                var cmgr = new ConfigureSettingManager();
-                if (File.Exists(cmgr.FileName))
+                var settingManager = new ConfigureSettingManager();
+                if (File.Exists(settingManager.FileName))
                 {
                     // Falls back to defaults if deserialization yields null, so the cleared fields
                     // are still written.
-                    var s = cmgr.Deserialize() ?? new ObriDex.Models.ConfigureSetting();
+                    var s = settingManager.Deserialize() ?? new ConfigureSetting();
                     // Both the PIN and its hash are blanked, and the lockout counters are reset,
                     // so no lockout state is carried over.
                     s.PinCode = "";
@@ -624,7 +623,7 @@ namespace ObriDex.Helper
                     s.UserCode = "";
                     s.UserCodeProtected = "";
                     s.UserCodeUnprotectFailed = false;
-                    cmgr.Serialize(s);
+                    settingManager.Serialize(s);
                 }
             }
             catch (Exception ex)
@@ -639,7 +638,7 @@ namespace ObriDex.Helper
                 if (File.Exists(path))
                 {
                     var s = TomlSettings.Create(cfg => cfg.ConfigurePropertyMapping(m => m.UseTargetPropertySelector(sel => sel.IgnoreCase)));
-                    var config = Toml.ReadFile<ObriDex.Models.AppConfiguration>(path, s);
+                    var config = Toml.ReadFile<AppConfiguration>(path, s);
                     // CorpNetMethod is left as it was; only the enable flag and the value are
                     // cleared.
                     config.SuppressUpdates = false;
@@ -674,17 +673,16 @@ namespace ObriDex.Helper
                         RestoreUninstallStrings(hklm, uninstall);
                     }
                 }
-                // Same path as ExplorerPolicyKey; removes the settings-page hiding that
-                // ApplyBlockNetwork set.
-                using (var explorer = hklm.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer", writable: true))
+                // Removes the settings-page hiding that ApplyBlockNetwork set.
+                using (var explorer = hklm.OpenSubKey(ExplorerPolicyKey, writable: true))
                 {
                     explorer?.DeleteValue("SettingsPageVisibility", throwOnMissingValue: false);
                 }
-                using (var csak = hklm.OpenSubKey(@"SOFTWARE\TelviRel", writable: true))
+                using (var telvirelKey = hklm.OpenSubKey(@"SOFTWARE\TelviRel", writable: true))
                 {
                     // Only the ProvisionBackup subtree goes; the parent key, including the
                     // FallbackDeviceId value, stays.
-                    csak?.DeleteSubKeyTree("ProvisionBackup", throwOnMissingSubKey: false);
+                    telvirelKey?.DeleteSubKeyTree("ProvisionBackup", throwOnMissingSubKey: false);
                 }
             }
             catch (Exception ex)
@@ -696,7 +694,7 @@ namespace ObriDex.Helper
             {
                 // HKCU is the hive of the account the process runs as.
                 using var hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                using (var explorer = hkcu.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer", writable: true))
+                using (var explorer = hkcu.OpenSubKey(ExplorerPolicyKey, writable: true))
                 {
                     if (explorer != null)
                     {

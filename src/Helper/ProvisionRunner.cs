@@ -209,9 +209,9 @@ namespace ObriDex.Helper
             string? account = null;
             try
             {
-                var configService = new ConfigureSettingManager();
-                account = File.Exists(configService.FileName)
-                    ? configService.Deserialize()?.UserCode
+                var settingManager = new ConfigureSettingManager();
+                account = File.Exists(settingManager.FileName)
+                    ? settingManager.Deserialize()?.UserCode
                     : null;
             }
             catch (Exception ex)
@@ -452,7 +452,7 @@ namespace ObriDex.Helper
 
             return MutexAcl.Create(
                 initiallyOwned: false,
-                name: "Global\\ObriDexProvision",
+                name: ProvisionContract.MachineMutexName,
                 createdNew: out _,
                 mutexSecurity: security);
         }
