@@ -19,8 +19,8 @@ namespace ObriDex.Helper
         private bool _permanentPause;
         private int _noInternetStrikes;
         private long _pauseStartedTicks;
-        private readonly System.Collections.Generic.Queue<long> _autoPauseHistory
-            = new System.Collections.Generic.Queue<long>();
+        private readonly Queue<long> _autoPauseHistory
+            = new Queue<long>();
 
         public bool IsFilteringPaused
         {
@@ -52,7 +52,7 @@ namespace ObriDex.Helper
         public enum Decision { None, PauseFiltering, ResumeFiltering }
 
         /// <summary>Evaluates the status at the current UTC time.</summary>
-        public Decision ProcessConnectivityStatus(ObriDex.Helper.CaptivePortalDetector.ConnectivityStatus status)
+        public Decision ProcessConnectivityStatus(CaptivePortalDetector.ConnectivityStatus status)
         {
             return ProcessConnectivityStatus(status, System.DateTime.UtcNow.Ticks);
         }
@@ -64,11 +64,11 @@ namespace ObriDex.Helper
         /// event. A permanent pause always wins and never auto-expires.
         /// nowUtcTicks: DateTime.UtcNow.Ticks at probe time.
         /// </summary>
-        public Decision ProcessConnectivityStatus(ObriDex.Helper.CaptivePortalDetector.ConnectivityStatus status, long nowUtcTicks)
+        public Decision ProcessConnectivityStatus(CaptivePortalDetector.ConnectivityStatus status, long nowUtcTicks)
         {
             switch (status)
             {
-                case ObriDex.Helper.CaptivePortalDetector.ConnectivityStatus.Connected:
+                case CaptivePortalDetector.ConnectivityStatus.Connected:
                     _noInternetStrikes = 0;
                     if (_filteringPaused && !_permanentPause)
                     {
@@ -77,7 +77,7 @@ namespace ObriDex.Helper
                     }
                     return Decision.None;
 
-                case ObriDex.Helper.CaptivePortalDetector.ConnectivityStatus.CaptivePortal:
+                case CaptivePortalDetector.ConnectivityStatus.CaptivePortal:
                     _noInternetStrikes = 0;
                     if (AutoPauseExpired(nowUtcTicks))
                     {
@@ -91,7 +91,7 @@ namespace ObriDex.Helper
                     }
                     return Decision.None;
 
-                case ObriDex.Helper.CaptivePortalDetector.ConnectivityStatus.NoInternet:
+                case CaptivePortalDetector.ConnectivityStatus.NoInternet:
                     _noInternetStrikes++;
                     if (AutoPauseExpired(nowUtcTicks))
                     {
@@ -111,12 +111,12 @@ namespace ObriDex.Helper
         private bool AutoPauseExpired(long nowUtcTicks)
         {
             return _filteringPaused && !_permanentPause
-                && (nowUtcTicks - _pauseStartedTicks) >= (long)PortalPauseTtlSeconds * System.TimeSpan.TicksPerSecond;
+                && (nowUtcTicks - _pauseStartedTicks) >= PortalPauseTtlSeconds * System.TimeSpan.TicksPerSecond;
         }
 
         private bool TryRecordAutoPause(long nowUtcTicks)
         {
-            long windowTicks = 3600L * System.TimeSpan.TicksPerSecond;
+            long windowTicks = System.TimeSpan.TicksPerHour;
             while (_autoPauseHistory.Count > 0 && (nowUtcTicks - _autoPauseHistory.Peek()) > windowTicks)
                 _autoPauseHistory.Dequeue();
             if (_autoPauseHistory.Count >= MaxAutoPausesPerHour) return false;

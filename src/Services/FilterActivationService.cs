@@ -196,7 +196,7 @@ namespace ObriDex.Services
                     return false;
                 }
 
-                DnsCrypt.Models.Stamp decoded = StampTools.Decode(entry.stamp.Trim());
+                Stamp decoded = StampTools.Decode(entry.stamp.Trim());
                 if (decoded == null)
                 {
                     return false;
@@ -654,7 +654,7 @@ namespace ObriDex.Services
                         timeoutCts.CancelAfter(TimeSpan.FromMilliseconds(3000));
 
                         Task<UdpReceiveResult> receiveTask = udp.ReceiveAsync();
-                        Task timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, timeoutCts.Token);
+                        Task timeoutTask = Task.Delay(Timeout.Infinite, timeoutCts.Token);
                         Task completed = await Task.WhenAny(receiveTask, timeoutTask).ConfigureAwait(false);
 
                         if (!ReferenceEquals(completed, receiveTask))
