@@ -156,11 +156,11 @@ namespace ObriDex.Helper
             return res;
         }
 
-        private static void Log(string url, string op)
+        private static void Log(string url, string output)
         {
             Console.WriteLine(
                 "\r\n===================== Output =====================\r\n" +
-                op +
+                output +
                 "\r\n====================== API =======================\r\n" +
                 url +
                 "\r\n==================================================\r\n");
