@@ -20,7 +20,7 @@ namespace ObriDex.Helper
     /// machine-wide verified marker, and exits with a documented code. It also handles the
     /// re-provision and reset flows.
     ///
-    /// Non-negotiables satisfied here:
+    /// It guarantees that:
     ///   - account from provision.json is REQUIRED before anything is applied;
     ///   - runs are serialized by a single machine-wide mutex;
     ///   - the marker is written only when the live resolve confirmed protection;

@@ -409,7 +409,7 @@ namespace ObriDex.ViewModels
         }
         #endregion
 
-        #region (un)install hardening
+        #region BrowserHardening/CorpNet
         private void ToggleBrowserHardening()
         {
             if (IsBrowserHardened)
